@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml;
 
-using NDesk.Options;
+using Mono.Options;
 using Utilities;
 
 namespace LogPreprocessor
@@ -775,7 +775,7 @@ namespace LogPreprocessor
         private const string RE_LOG_MESSAGE_ENUM = @"[\n\r]+\s*([A-Z0-9_]{3,})(\s*=\s*(\d+))?";
         private const string RE_LOG_MESSAGE_TYPE = @"typedef\s+enum[^\{]*\{([^\}]*)\}\s*(MODULE_\w+?)(_LOG)?_MESSAGE_ID_TYPE\s*;";
         private const string RE_PRODUCT_INFO = @"(?s)API019_PROJECT_DATA_TYPE\s+\w+\s*\[[^\]]*\]\s*=\s*\{(.*?)\}\s*;";
-        private const string RE_SOURCE_FILE = @"\\[^\\]+\.[chCH]$";
+        private const string RE_SOURCE_FILE = @"[\\/][^\\/]+\.[chCH]$";
 
         #endregion
 
