@@ -48,7 +48,7 @@ namespace LogPreprocessor.Tests
             info.RedirectStandardError = true;
             using (Process process = Process.Start(info))
             {
-                var error = process.StandardError.ReadToEndAsync();
+                System.Threading.Tasks.Task<String> error = process.StandardError.ReadToEndAsync();
                 Output = process.StandardOutput.ReadToEnd() + error.Result;
                 process.WaitForExit();
                 return process.ExitCode;
