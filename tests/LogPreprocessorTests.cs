@@ -74,6 +74,7 @@ namespace LogPreprocessor.Tests
                 Assert.Contains("Peltaren Corporation", fw.Output);
                 Assert.Contains("Usage: LogPreprocessor.exe [OPTIONS]", fw.Output);
                 Assert.Contains("-i, --iTool=PATH", fw.Output);
+                Assert.DoesNotContain("Description:", Utilities.CReflection.GetInfo(typeof(LogPreprocessorTests).Assembly));
 
                 Assert.Equal(1, fw.Run("-s"));
                 Assert.Contains("Missing required value for option '-s'", fw.Output);

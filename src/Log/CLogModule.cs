@@ -63,7 +63,7 @@ namespace LogPreprocessor
         public int GetSeverityFilterValue()
         {
             const int MASK_VALUE = 0x0000FF10;
-            const int ALLOW_ALL = AD | AE | Ai | AN | AV | Aw | AX;
+            const int ALLOW_ALL = (1 << AD) | (1 << AE) | (1 << Ai) | (1 << AN) | (1 << AV) | (1 << Aw) | (1 << AX);
 
             // NONE takes priority over the rest
 

@@ -116,7 +116,7 @@ namespace Utilities
         /// <returns>Text similar to a Win32 gui.</returns>
         public static String GetInfo(FileInfo info)
         {
-            return String.Format("Info for file \"{0}\": {1}{2} {3} {4} {5} {6} B {7}",
+            return String.Format("Info for file \"{0}\": {1}{2} {3} {4} {5} {6} {7} B {8}",
                 info.FullName,
                 info.Exists ? "" : "the file does not exist; ",
                 info.IsReadOnly ? "read-only" : "read/write",
@@ -124,7 +124,7 @@ namespace Utilities
                 info.CreationTime,
                 info.LastAccessTime,
                 info.LastWriteTime,
-                info.Length,
+                info.Exists ? info.Length : 0,
                 info.Name
             );
         }

@@ -120,11 +120,11 @@ namespace Utilities
             String sAssemblyInfo = title + "  v" + fileVersion + "\r\n";
             sAssemblyInfo += "Copyright " + copyright + "\r\n    " + company + "\r\n\r\n";
 
-            if (description.Length > 0)
+            if (!String.IsNullOrEmpty(description))
                 sAssemblyInfo += "  Description: " + description + "\r\n";
-            if (product.Length > 0)
+            if (!String.IsNullOrEmpty(product))
                 sAssemblyInfo += "  Product: " + product + "\r\n";
-            if (informationalVersion.Length > 0)
+            if (!String.IsNullOrEmpty(informationalVersion))
                 sAssemblyInfo += "  Informational Version: " + informationalVersion + "\r\n";
 
             return sAssemblyInfo;

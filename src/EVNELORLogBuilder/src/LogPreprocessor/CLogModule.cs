@@ -41,7 +41,10 @@ namespace LogPreprocessor
             }
             set                     
             { 
-                Enabled_Messages = SEVERITY_FILTER_ENUM.LOG_ALLOW_ALL; 
+                if(value == false)
+                    Enabled_Messages &= (SEVERITY_FILTER_ENUM)((byte)0xFF & (~(byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_ALL));
+                else
+                    Enabled_Messages |= SEVERITY_FILTER_ENUM.LOG_ALLOW_ALL; 
             }
         }
         public bool AllowError      
@@ -120,7 +123,8 @@ namespace LogPreprocessor
             }
             set                     
             { 
-                Enabled_Messages = SEVERITY_FILTER_ENUM.LOG_ALLOW_NONE; 
+                if(value == true)
+                    Enabled_Messages = SEVERITY_FILTER_ENUM.LOG_ALLOW_NONE; 
             }
         }
         public IList<UInt16> EnumValues 
