@@ -42,7 +42,7 @@ namespace LogPreprocessor
             set                     
             { 
                 if(value == false)
-                    Enabled_Messages &= (SEVERITY_FILTER_ENUM)((byte)0xFF & (~(byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_ALL));
+                    Enabled_Messages &= ~SEVERITY_FILTER_ENUM.LOG_ALLOW_ALL;
                 else
                     Enabled_Messages |= SEVERITY_FILTER_ENUM.LOG_ALLOW_ALL; 
             }
@@ -51,7 +51,7 @@ namespace LogPreprocessor
         { 
             get                     
             { 
-                if ((((byte)Enabled_Messages) & ((byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_ERROR)) > 0)
+                if ((Enabled_Messages & SEVERITY_FILTER_ENUM.LOG_ALLOW_ERROR) > 0)
                     return true;
                 else
                     return false; 
@@ -59,7 +59,7 @@ namespace LogPreprocessor
             set                     
             { 
                 if(value == false)
-                    Enabled_Messages &= (SEVERITY_FILTER_ENUM)((byte)0xFF & (~(byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_ERROR));
+                    Enabled_Messages &= ~SEVERITY_FILTER_ENUM.LOG_ALLOW_ERROR;
                 else
                     Enabled_Messages |= SEVERITY_FILTER_ENUM.LOG_ALLOW_ERROR; 
             }
@@ -68,7 +68,7 @@ namespace LogPreprocessor
         { 
             get                     
             { 
-                if ((((byte)Enabled_Messages) & ((byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_EVENT)) > 0)
+                if ((Enabled_Messages & SEVERITY_FILTER_ENUM.LOG_ALLOW_EVENT) > 0)
                     return true;
                 else
                     return false; 
@@ -76,7 +76,7 @@ namespace LogPreprocessor
             set                     
             { 
                 if(value == false)
-                    Enabled_Messages &= (SEVERITY_FILTER_ENUM)((byte)0xFF & (~(byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_EVENT));
+                    Enabled_Messages &= ~SEVERITY_FILTER_ENUM.LOG_ALLOW_EVENT;
                 else
                     Enabled_Messages |= SEVERITY_FILTER_ENUM.LOG_ALLOW_EVENT; 
             }
@@ -85,7 +85,7 @@ namespace LogPreprocessor
         { 
             get                     
             { 
-                if ((((byte)Enabled_Messages) & ((byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_EXCEPTION)) > 0)
+                if ((Enabled_Messages & SEVERITY_FILTER_ENUM.LOG_ALLOW_EXCEPTION) > 0)
                     return true;
                 else
                     return false; 
@@ -93,7 +93,7 @@ namespace LogPreprocessor
             set                     
             { 
                 if(value == false)
-                    Enabled_Messages &= (SEVERITY_FILTER_ENUM)((byte)0xFF & (~(byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_EXCEPTION));
+                    Enabled_Messages &= ~SEVERITY_FILTER_ENUM.LOG_ALLOW_EXCEPTION;
                 else
                     Enabled_Messages |= SEVERITY_FILTER_ENUM.LOG_ALLOW_EXCEPTION; 
             }
@@ -102,7 +102,7 @@ namespace LogPreprocessor
         { 
             get                     
             { 
-                if ((((byte)Enabled_Messages) & ((byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_INFO)) > 0)
+                if ((Enabled_Messages & SEVERITY_FILTER_ENUM.LOG_ALLOW_INFO) > 0)
                     return true;
                 else
                     return false; 
@@ -110,7 +110,7 @@ namespace LogPreprocessor
             set                     
             { 
                 if(value == false)
-                    Enabled_Messages &= (SEVERITY_FILTER_ENUM)((byte)0xFF & (~(byte)SEVERITY_FILTER_ENUM.LOG_ALLOW_INFO));
+                    Enabled_Messages &= ~SEVERITY_FILTER_ENUM.LOG_ALLOW_INFO;
                 else
                     Enabled_Messages |= SEVERITY_FILTER_ENUM.LOG_ALLOW_INFO; 
             }
@@ -181,7 +181,7 @@ namespace LogPreprocessor
         }
         public UInt16 GetMessageId(UInt16 iEnumValue)
         {
-            return (UInt16)(((UInt32)Module_Id) * 256 + iEnumValue);
+            return (UInt16)(Module_Id * 256 + iEnumValue);
         }
         public String GetMessageText(UInt16 iEnumValue)
         {
